@@ -1,9 +1,9 @@
 using galnevex.Services.GestaoRecursos.Models;
 using galnevex.Services.Responses;
-using GalmelioDal;
-using GalmelioDal.IdentDataConnection;
-using GalmelioDal.IdentOrmModel;
-using GalmelioServices;
+using InovarDal;
+using InovarDal.IdentDataConnection;
+using InovarDal.IdentOrmModel;
+using InovarServices;
 using ServiceStack.OrmLite;
 using System;
 using System.Collections.Generic;

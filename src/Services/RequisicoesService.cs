@@ -434,6 +434,14 @@ namespace galnevex.Services.GestaoRecursos.Services
               z => z.First().Nome);
         }
 
+        internal static List<Recurso> GetByIds_Internal(List<int> ids)
+        {
+            using (IDbConnection db = DBFactory.OpenDbConnection())
+            {
+                return db.Select<Recurso>(x => Sql.In(x.Id, ids));
+            }
+        }
+
         internal static string GetUser(string user, string ip)
         {
             return UtilService.BuildBySubSonic(user, ip, 250);
