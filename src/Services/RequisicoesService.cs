@@ -223,6 +223,67 @@ namespace galnevex.Services.GestaoRecursos.Services
 
         #endregion
 
+        #region Criar
+
+        public static Result<int> Criar(CriarRequisicao model, string user, string ip)
+        {
+            if (model == null || model.Recursos == null || model.Recursos.Any() == false)
+                return Result<int>.FromError("");
+
+            var config = ConfiguracoesService.GetConfig();
+            if (config.Success && config.Value.ObsObrigatoria && string.IsNullOrWhiteSpace(model.Obs))
+                return Result<int>.FromError("A observação é obrigatória.");
+
+            var ids = model.Recursos.Select(x => x.IdRecurso).Distinct().ToList();
+            var disponibilidade = CheckDisponibilidade(new RecursoDisponibilidade { Ids = ids, Inicio = model.Inicio, Fim = model.Fim });
+            if (disponibilidade.Success == false)
+                return Result<int>.FromError(disponibilidade.Message);
+
+            var recursos = GetByIds_Internal(ids);
+            var userfull = GetUser(user, ip);
+            int idRequisicao;
+
+            using (IDbConnection db = DBFactory.OpenDbConnection())
+            using (IDbTransaction transaction = db.OpenTransaction())
+            {
+                try
+                {
+                    var req = new Requisicao()
+                    {
+                        AnoLetivo = model.AnoLetivo,
+                        IdUtilizador = model.IdUtilizador,
+                        Inicio = model.Inicio,
+                        Fim = model.Fim,
+                        Observacao = model.Obs,
+                        IdFinalidade = model.IdFinalidade,
+                        Cancelada = false,
+                        RequerAutorizacao = recursos.Any(x => x.RequerAutorizacao),
+                        RequerDevolucao = recursos.Any(x => x.RequerDevolucao)
+                    };
+                    db.Save(req, userfull);
+
+                    foreach (var item in model.Recursos)
+                    {
+                        db.Save(new RequisicaoRecurso() { IdRequisicao = req.Id, IdRecurso = item.IdRecurso, Quantidade = item.Quantidade }, userfull);
+                    }
+
+                    transaction.Commit();
+                    idRequisicao = req.Id;
+                }
+                catch
+                {
+                    transaction.Rollback();
+                    return Result<int>.FromError("");
+                }
+            }
+
+            GestaoRecursosNotificacoesService.NotificarNovaRequisicao(idRequisicao, model.IdUtilizador);
+
+            return Result<int>.FromOk(idRequisicao);
+        }
+
+        #endregion
+
         #region CheckDisponibilidade
 
         public static Result CheckDisponibilidade(RecursoDisponibilidade model)
