@@ -242,7 +242,7 @@ namespace ServiceStack.OrmLite
 
         public string ToSql()
         {
-            return "SELECT " + (columns.Count == 0 ? tables[0] + ".*" : string.Join(", ", columns)) + " FROM " + tables[0] + joins;
+            return "SELECT " + string.Join(", ", columns) + " FROM " + tables[0] + joins;
         }
     }
 }
