@@ -2,6 +2,7 @@
 // users (Ana requests, Rui is a Supervisor, Joana approves), and bounded waits for the background messages.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics.Tracing;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -23,6 +24,8 @@ namespace GestaoRecursos.Tests
         protected static readonly int Ano = new AnoLectivoService().GetAnoLectivoActivo(1);
         protected static readonly DateTime Inicio = DateTime.Today.AddDays(14).AddHours(10);
 
+        private readonly TarefasDoTeste tarefas = new TarefasDoTeste();
+
         protected TestBase()
         {
             Environment.SetEnvironmentVariable("GESTAO_RECURSOS_DB", Path.Combine(Path.GetTempPath(), "gestao-recursos-teste-" + Guid.NewGuid().ToString("N") + ".db"));
@@ -32,7 +35,7 @@ namespace GestaoRecursos.Tests
         // Lets the background messages of this test end on its own database before the next test starts.
         public void Dispose()
         {
-            Thread.Sleep(150);
+            tarefas.Aguardar();
         }
 
         protected static void Executar(string sql, object param = null)
@@ -99,6 +102,58 @@ namespace GestaoRecursos.Tests
                 }
                 Thread.Sleep(100);
             }
+        }
+    }
+
+    /// <summary>
+    /// Follows, through the TPL's own events, the tasks that this test's calls start (those queued while
+    /// the test's execution context is current, and the tasks they start in turn) until they end.
+    /// </summary>
+    internal sealed class TarefasDoTeste : EventListener
+    {
+        private static readonly AsyncLocal<TarefasDoTeste> Atual = new AsyncLocal<TarefasDoTeste>();
+        private readonly HashSet<int> pendentes = new HashSet<int>();
+
+        public TarefasDoTeste()
+        {
+            Atual.Value = this;
+        }
+
+        protected override void OnEventSourceCreated(EventSource source)
+        {
+            if (source.Name == "System.Threading.Tasks.TplEventSource")
+            {
+                EnableEvents(source, EventLevel.Informational, (EventKeywords)0x42); // Tasks | TaskStops
+            }
+        }
+
+        protected override void OnEventWritten(EventWrittenEventArgs e)
+        {
+            lock (pendentes)
+            {
+                if (e.EventName == "TaskScheduled" && Atual.Value == this)
+                {
+                    pendentes.Add((int)e.Payload[2]);
+                }
+                else if (e.EventName == "TaskCompleted" && pendentes.Remove((int)e.Payload[2]))
+                {
+                    Monitor.PulseAll(pendentes);
+                }
+            }
+        }
+
+        /// <summary>Waits, at most 10 s, for every task followed to end, then stops listening.</summary>
+        public void Aguardar()
+        {
+            var limite = DateTime.UtcNow.AddSeconds(10);
+            lock (pendentes)
+            {
+                while (pendentes.Count > 0 && DateTime.UtcNow < limite)
+                {
+                    Monitor.Wait(pendentes, 100);
+                }
+            }
+            Dispose();
         }
     }
 }
