@@ -167,12 +167,16 @@ namespace GestaoRecursos.Tests
             int categoria = Categoria("Salas", Joana);
             int sala = Recurso(categoria, "Auditório"), ginasio = Recurso(categoria, "Ginásio");
             int parcial = Reservar(Inicio, sala, ginasio).Value;
-            int recusada = Reservar(Inicio.AddDays(1), sala).Value;
+            int recusada = Reservar(Inicio.AddDays(1), sala, ginasio).Value;
 
             RequisicoesService.ValidarRequisicao(Decisao(parcial, sala, true), "joana", "::1");
             Assert.EndsWith("foi parcialmente aprovada.", Mensagens("Requisição validada", 1).Single().Texto);
 
+            // A refusal while the other resource is undecided tells the requester nothing yet.
             RequisicoesService.ValidarRequisicao(Decisao(recusada, sala, false, "Obras"), "joana", "::1");
+            AguardarTarefas();
+            Assert.Single(Mensagens("Requisição validada", 1));
+            RequisicoesService.ValidarRequisicao(Decisao(recusada, ginasio, false, "Obras"), "joana", "::1");
             Assert.EndsWith("foi recusada. Motivo: Obras", Mensagens("Requisição validada", 2)[1].Texto);
         }
 

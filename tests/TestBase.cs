@@ -36,6 +36,13 @@ namespace GestaoRecursos.Tests
         public void Dispose()
         {
             tarefas.Aguardar();
+            tarefas.Dispose();
+        }
+
+        /// <summary>Waits for the background tasks started so far, so that a message not sent is told from a late one.</summary>
+        protected void AguardarTarefas()
+        {
+            tarefas.Aguardar();
         }
 
         protected static void Executar(string sql, object param = null)
@@ -142,7 +149,7 @@ namespace GestaoRecursos.Tests
             }
         }
 
-        /// <summary>Waits, at most 10 s, for every task followed to end, then stops listening.</summary>
+        /// <summary>Waits, at most 10 s, for every task followed to end.</summary>
         public void Aguardar()
         {
             var limite = DateTime.UtcNow.AddSeconds(10);
@@ -153,7 +160,6 @@ namespace GestaoRecursos.Tests
                     Monitor.Wait(pendentes, 100);
                 }
             }
-            Dispose();
         }
     }
 }

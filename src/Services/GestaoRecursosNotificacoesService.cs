@@ -79,8 +79,9 @@ namespace galnevex.Services.GestaoRecursos.Services
 
                     // For example, with two resources that need authorisation, one approved and
                     // one without a decision, the result is ParcialmenteAprovada and the partial
-                    // wording is used.
+                    // wording is used. With no approval and a decision still pending nothing is sent.
                     var estado = GetEstadoGlobal(idRequisicao);
+                    if (estado == EstadoNotificacao.Pendente) return;
                     string msg;
                     switch (estado)
                     {
@@ -267,7 +268,8 @@ namespace galnevex.Services.GestaoRecursos.Services
         }
 
         /// <summary>
-        /// Returns Pendente when no resource needing authorisation has a decision yet. Returns
+        /// Returns Pendente when no resource needing authorisation has a decision yet, or when every
+        /// decision is a refusal and a resource is still undecided. Returns
         /// Aprovada when there is no such resource at all.
         /// </summary>
         private static EstadoNotificacao GetEstadoGlobal(int idRequisicao)
@@ -307,8 +309,8 @@ namespace galnevex.Services.GestaoRecursos.Services
                 // This branch needs every authorisation resource decided and every decision an
                 // approval.
                 if (algumApr && !algumRec && !algumPend) return EstadoNotificacao.Aprovada;
-                // The remaining case reaching here is decisions that are all refusals with none
-                // left undecided.
+                // Refusals only: still Pendente while a resource is undecided, else Recusada.
+                if (algumPend) return EstadoNotificacao.Pendente;
                 return EstadoNotificacao.Recusada;
             }
         }
