@@ -440,8 +440,7 @@ namespace galnevex.Services.GestaoRecursos.Services
                     if(requisicoes.Any() == false)
                         return Result.FromOk();
 
-                    var dicFeriados = FeriadosService.DaFeriadosAnoLetivoGuardadosAsDictionary(
-                        new AnoLectivoService().GetAnoLectivoActivo(1));
+                    var dicFeriados = FeriadosService.DaFeriadosAnoLetivoGuardadosAsDictionary(anoLetivo);
 
                     foreach (var req in requisicoes)
                     {
@@ -466,7 +465,8 @@ namespace galnevex.Services.GestaoRecursos.Services
                                     Observacao = "Não foi validada em tempo útil"
                                 };
 
-                                ValidarRequisicao(r, "Serviço Automático", "", true);
+                                if (!ValidarRequisicao(r, "Serviço Automático", "", true).Success)
+                                    return Result.FromError("");
                             }
 
                             GestaoRecursosNotificacoesService.NotificarRequisicaoExpirada(req.Id);
