@@ -87,10 +87,11 @@ namespace GestaoRecursos.Tests
                 new[] { "Informática", "", "", "", "", "", "", "", "" },
                 new[] { "Informática", "PC5", "abc", "", "", "", "", "", "" },
                 new[] { "Informática", "PC6", "50", "", "", "", "", "", "" },
-                new[] { "Informática", "PC7", "51", "", "", "", "", "", "" });
+                new[] { "Informática", "PC7", "51", "", "", "", "", "", "" },
+                new[] { "Informática", "PC8", "51", "", "", "", "", "", "" });
 
-            Assert.Equal((5, 1, 4), (resultado.TotalLinhas, resultado.Importados, resultado.ComErro));
-            Assert.Equal(new[] { 2, 3, 4, 5 }, resultado.Erros.Select(x => x.Linha));
+            Assert.Equal((6, 1, 5), (resultado.TotalLinhas, resultado.Importados, resultado.ComErro));
+            Assert.Equal(new[] { 2, 3, 4, 5, 7 }, resultado.Erros.Select(x => x.Linha));
             Assert.Contains("'Categoria' é obrigatório", resultado.Erros[0].Motivo);
             Assert.Contains("'Recurso' é obrigatório", resultado.Erros[1].Motivo);
             Assert.Contains("'abc'", resultado.Erros[2].Motivo);

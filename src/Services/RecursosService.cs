@@ -561,6 +561,7 @@ namespace galnevex.Services.GestaoRecursos.Services
                         };
 
                         novoRecurso.Save(db, userBD);
+                        numerosInventarioUtilizados.Add(novoRecurso);
 
                         List<PropriedadesRecurso> propriedadesCriadas = new List<PropriedadesRecurso>();
 
