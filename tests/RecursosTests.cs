@@ -61,6 +61,9 @@ namespace GestaoRecursos.Tests
             int salas = Categoria("Salas"), laboratorios = Categoria("Laboratórios");
             int sala = Recurso(salas, "Sala 1");
 
+            Assert.False(RecursosService.ChangePai(salas, salas, "admin", "::1").Success);
+            Assert.False(RecursosService.ChangePai(salas, sala, "admin", "::1").Success);
+            Assert.Null(RecursosService.GetAll().Single(x => x.Id == salas).IdPai);
             Assert.True(RecursosService.ChangePai(sala, laboratorios, "admin", "::1").Success);
             Assert.Equal(laboratorios, RecursosService.GetAll().Single(x => x.Id == sala).IdPai);
             RecursosService.ChangePai(sala, null, "admin", "::1");

@@ -281,14 +281,20 @@ namespace galnevex.Services.GestaoRecursos.Services
             {
                 try
                 {
+                    // A category cannot move under itself or one of its descendants.
+                    if (idPai.HasValue && GetFilhos(idRecurso).Any(x => x.Id == idPai.Value))
+                    {
+                        return Result.FromError("Não é possível mover uma categoria para dentro de si própria ou de uma subcategoria.");
+                    }
+
                     // A null idPai moves the resource to the root.
                     db.UpdateOnly(new Recurso() { IdPai = idPai, ModifiedBy = userBD, ModifiedOn = DateTime.Now },
                                     x => new { x.IdPai, x.ModifiedBy, x.ModifiedOn }, x => x.Id == idRecurso);
                     return Result.FromOk();
                 }
-                catch
+                catch (Exception ex)
                 {
-                    return Result.FromError("");
+                    return Result.FromError("Erro ao mover recurso: " + ex.Message);
                 }
             }
         }
