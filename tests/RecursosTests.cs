@@ -87,6 +87,19 @@ namespace GestaoRecursos.Tests
         }
 
         [Fact]
+        public void Delete_CategoriaComUmRecursoRequisitadoNaSubarvoreFica()
+        {
+            int categoria = Categoria("Informática");
+            int sub = Categoria("Portáteis");
+            RecursosService.ChangePai(sub, categoria, "admin", "::1");
+            Reservar(Inicio, Recurso(sub, "PC"));
+
+            Assert.False(RecursosService.GetToEdit(categoria, 0).Value.PodeApagar);
+            Assert.False(RecursosService.Delete(categoria).Success);
+            Assert.Equal(3, RecursosService.GetAll().Count);
+        }
+
+        [Fact]
         public void Delete_IdInvalidoOuInexistente()
         {
             Assert.Equal("ID inválido.", RecursosService.Delete(0).Message);

@@ -57,9 +57,10 @@ namespace galnevex.Services.GestaoRecursos.Services
                 {
                     rec = db.GetById<Recurso>(id);
                     properties = db.Select<PropriedadesRecurso>(x => x.IdRecurso == id);
-                    // Deletion is blocked if any booking line references this resource, whatever
-                    // its state.
-                    cannotDelete = db.Count<RequisicaoRecurso>(x => x.IdRecurso == id) > 0;
+                    // Deletion is blocked if any booking line references this resource or one below
+                    // it, whatever its state.
+                    var idsSubarvore = GetFilhos(id).Select(x => x.Id).ToList();
+                    cannotDelete = db.Count<RequisicaoRecurso>(x => idsSubarvore.Contains(x.IdRecurso)) > 0;
 
                     // Approvers are looked up with the resource id as the category id, so only
                     // categories return any.
@@ -317,6 +318,12 @@ namespace galnevex.Services.GestaoRecursos.Services
                     if (idsParaApagar == null || !idsParaApagar.Any())
                     {
                         return Result.FromError("Nenhum recurso encontrado para apagar.");
+                    }
+
+                    // A booked resource anywhere in the subtree blocks the deletion.
+                    if (db.Count<RequisicaoRecurso>(x => idsParaApagar.Contains(x.IdRecurso)) > 0)
+                    {
+                        return Result.FromError("Não é possível apagar: há requisições de recursos desta categoria.");
                     }
 
                     // These three deletes run without a transaction; if a later one fails, the
