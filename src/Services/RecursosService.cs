@@ -323,7 +323,7 @@ namespace galnevex.Services.GestaoRecursos.Services
                     // A booked resource anywhere in the subtree blocks the deletion.
                     if (db.Count<RequisicaoRecurso>(x => idsParaApagar.Contains(x.IdRecurso)) > 0)
                     {
-                        return Result.FromError("Não é possível apagar: há requisições de recursos desta categoria.");
+                        return Result.FromError("Não é possível apagar: há requisições deste recurso ou de recursos abaixo dele.");
                     }
 
                     // These three deletes run without a transaction; if a later one fails, the
