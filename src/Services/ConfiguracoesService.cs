@@ -35,14 +35,13 @@ namespace galnevex.Services.GestaoRecursos.Services
                     };
                     config.ObsObrigatoria = dbOpcoes.ObsObrigatoria;
 
-                    var finalidades6 = cn.Select<GestaoRecursosFinalidade>()
+                    config.Finalidades = cn.Select<GestaoRecursosFinalidade>()
                         .Select(x => new FinalidadeRequisicao
                         {
                             Id = x.Id,
                             Descricao = x.Descricao,
                             Ativa = x.Ativa
                         }).ToList();
-                    config.Finalidades = finalidades6;
 
                     return Result<Configuracao>.FromOk(config);
                 }
@@ -76,24 +75,24 @@ namespace galnevex.Services.GestaoRecursos.Services
                     }
                     else
                     {
-                        var update6 = new GestaoRecursosConfiguracoes
+                        var update = new GestaoRecursosConfiguracoes
                         {
                             ObsObrigatoria = opcoes.ObsObrigatoria,
                         };
 
-                        update6.ModifiedBy = username;
-                        update6.ModifiedOn = DateTime.Now;
+                        update.ModifiedBy = username;
+                        update.ModifiedOn = DateTime.Now;
 
-                        // The filter uses the Id of the row already read, because update6 is a
+                        // The filter uses the Id of the row already read, because update is a
                         // fresh object whose own Id is not set.
-                        cn.UpdateOnly(update6, x => new { x.ObsObrigatoria, x.ModifiedBy, x.ModifiedOn }, x => x.Id == existente.Id);
+                        cn.UpdateOnly(update, x => new { x.ObsObrigatoria, x.ModifiedBy, x.ModifiedOn }, x => x.Id == existente.Id);
                     }
 
                     var allFinalidades = cn.Select<GestaoRecursosFinalidade>();
                     // Only Ids above zero count as existing purposes; entries with Id 0 are
                     // inserted by the loop below, so they must not protect any stored row from
                     // deletion.
-                    var idsRecebidos = (opcoes.Finalidades ?? new List<FinalidadeRequisicao>()).Where(x => x.Id > 0).Select(x => x.Id).ToList() ?? new List<int>();
+                    var idsRecebidos = (opcoes.Finalidades ?? new List<FinalidadeRequisicao>()).Where(x => x.Id > 0).Select(x => x.Id).ToList();
 
                     // Any stored purpose whose Id is not among the received positive Ids is
                     // deleted, so the caller must send the full list; a null or empty list removes
@@ -182,8 +181,7 @@ namespace galnevex.Services.GestaoRecursos.Services
                     var newFile = FileManagerService.SaveFile(regulamento.NomeFicheiro, regulamento.Ficheiro);
 
                     //Save regulamento config
-                    GestaoRecursosConfiguracoes existente = null;
-                    existente = cn.Select<GestaoRecursosConfiguracoes>().FirstOrDefault();
+                    var existente = cn.Select<GestaoRecursosConfiguracoes>().FirstOrDefault();
 
                     if (existente == null)
                     {
@@ -196,17 +194,17 @@ namespace galnevex.Services.GestaoRecursos.Services
                     }
                     else
                     {
-                        var update7 = new GestaoRecursosConfiguracoes
+                        var update = new GestaoRecursosConfiguracoes
                         {
                             IdFicheiroRegulamento = newFile,
                             NomeFicheiroRegulamento = regulamento.NomeFicheiro
                         };
 
-                        update7.ModifiedBy = username;
-                        update7.ModifiedOn = DateTime.Now;
+                        update.ModifiedBy = username;
+                        update.ModifiedOn = DateTime.Now;
 
                         // Replaces the file reference without deleting the previous file.
-                        cn.UpdateOnly(update7, x => new { x.IdFicheiroRegulamento, x.NomeFicheiroRegulamento, x.ModifiedBy, x.ModifiedOn }, x => x.Id == existente.Id);
+                        cn.UpdateOnly(update, x => new { x.IdFicheiroRegulamento, x.NomeFicheiroRegulamento, x.ModifiedBy, x.ModifiedOn }, x => x.Id == existente.Id);
                     }
 
                     return Result<int>.FromOk(newFile);
@@ -231,18 +229,18 @@ namespace galnevex.Services.GestaoRecursos.Services
                 try
                 {
                     //Delete config
-                    var update8 = new GestaoRecursosConfiguracoes
+                    var update = new GestaoRecursosConfiguracoes
                     {
                         IdFicheiroRegulamento = null,
                         NomeFicheiroRegulamento = string.Empty
                     };
 
-                    update8.ModifiedBy = username;
-                    update8.ModifiedOn = DateTime.Now;
+                    update.ModifiedBy = username;
+                    update.ModifiedOn = DateTime.Now;
 
                     // Only a settings row that currently points at idFicheiro is cleared; if none
                     // matches, no row changes but the file is still deleted below.
-                    cn.UpdateOnly(update8, x => new { x.IdFicheiroRegulamento, x.NomeFicheiroRegulamento, x.ModifiedBy, x.ModifiedOn }, x => x.IdFicheiroRegulamento == idFicheiro);
+                    cn.UpdateOnly(update, x => new { x.IdFicheiroRegulamento, x.NomeFicheiroRegulamento, x.ModifiedBy, x.ModifiedOn }, x => x.IdFicheiroRegulamento == idFicheiro);
 
                     //Delete ficheiro
                     FileManagerService.DeleteFile(idFicheiro);
