@@ -157,7 +157,7 @@ namespace galnevex.Services.GestaoRecursos.Services
                 if (list.Any() == false)
                     return Result<List<Models.Requisicao>>.FromOk(l);
 
-                var htmlNomes = UtilizadorService.HashNomesUtilizadores(
+                var nomesUtilizadores = UtilizadorService.HashNomesUtilizadores(
                     list.Select(x => x.IdUtilizador).Distinct());
 
                 foreach (var g in list.GroupBy(x => x.Id))
@@ -173,7 +173,7 @@ namespace galnevex.Services.GestaoRecursos.Services
                         Fim = s.Fim,
                         Cancelada = s.Cancelada,
                         IdUtilizador = s.IdUtilizador,
-                        Requisitante = htmlNomes.Try(s.IdUtilizador, ""),
+                        Requisitante = nomesUtilizadores.Try(s.IdUtilizador, ""),
                         Obs = s.Observacao,
                         Autorizacao = s.RequerAutorizacao,
                         Devolucao = s.RequerDevolucao,
@@ -296,7 +296,7 @@ namespace galnevex.Services.GestaoRecursos.Services
             if (lIdInd.Any() == false)
                 return Result.FromOk();
 
-            var dicNomeRecursos = HashNomeRecursos(lIdInd.Select(x => x).Distinct().ToList());
+            var dicNomeRecursos = HashNomeRecursos(lIdInd.Distinct().ToList());
 
             return Result.FromError(string.Join(Environment.NewLine, dicNomeRecursos.Values));
         }
@@ -427,15 +427,13 @@ namespace galnevex.Services.GestaoRecursos.Services
             {
                 using (IDbConnection db = DBFactory.OpenDbConnection())
                 {                  
-                    var requisicoes = new List<Requisicao>();
-
                     var sql = new JoinSqlBuilder<Requisicao, Requisicao>()
                         .Join<Requisicao, RequisicaoRecurso>(x => x.Id, z => z.IdRequisicao)
                         .Join<RequisicaoRecurso, Recurso>(x => x.IdRecurso, z => z.Id)
                         .SelectAll<Requisicao>()
                         .ToSql() + @" WHERE gr_Requisicao.AnoLetivo = @anoLetivo AND gr_Requisicao.RequerAutorizacao = 1 AND gr_Requisicao.Cancelada = 0 AND gr_Recurso.RequerAutorizacao = 1 AND gr_RequisicaoRecurso.IdAprovacao IS NULL";
 
-                    requisicoes = db.SqlList<Requisicao>(sql, new { anoLetivo }).GroupBy(x => x.Id).Select(g => g.First()).ToList();
+                    var requisicoes = db.SqlList<Requisicao>(sql, new { anoLetivo }).GroupBy(x => x.Id).Select(g => g.First()).ToList();
 
                     if(requisicoes.Any() == false)
                         return Result.FromOk();
@@ -447,12 +445,12 @@ namespace galnevex.Services.GestaoRecursos.Services
                         var dataLimiteValidacao = req.Inicio.AddWorkDays(-1, dicFeriados);
                         if(DateTime.Now.Date > dataLimiteValidacao.Date)
                         {
-                            var innnerSql = new JoinSqlBuilder<RequisicaoRecurso, RequisicaoRecurso>()
+                            var innerSql = new JoinSqlBuilder<RequisicaoRecurso, RequisicaoRecurso>()
                                 .Join<RequisicaoRecurso, Recurso>(x => x.IdRecurso, z => z.Id)
                                 .SelectAll<RequisicaoRecurso>()
                                 .ToSql() + @" WHERE gr_RequisicaoRecurso.IdRequisicao = @idReq AND gr_Recurso.RequerAutorizacao = 1 AND gr_RequisicaoRecurso.IdAprovacao IS NULL";
 
-                            var requisicoesRecursos = db.SqlList<RequisicaoRecurso>(innnerSql, new { idReq = req.Id });
+                            var requisicoesRecursos = db.SqlList<RequisicaoRecurso>(innerSql, new { idReq = req.Id });
 
                             foreach(var reqRecurso in requisicoesRecursos)
                             {
