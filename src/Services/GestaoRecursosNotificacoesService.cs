@@ -99,7 +99,7 @@ namespace galnevex.Services.GestaoRecursos.Services
                     }
 
                     // só o requisitante recebe
-                    Enviar(new System.Collections.Generic.List<int> { req.IdUtilizador }, AssuntoValidada, msg);
+                    Enviar(new List<int> { req.IdUtilizador }, AssuntoValidada, msg);
                 }
                 catch { }
             });
@@ -139,7 +139,7 @@ namespace galnevex.Services.GestaoRecursos.Services
                     // The requester is sent a message first, then the approvers. Both sends share
                     // one try, so an exception in the first skips the second.
                     var msgReq = $"A sua requisição de {req.RecursosTexto} para o período {req.Inicio:dd/MM/yyyy HH:mm} - {req.Fim:dd/MM/yyyy HH:mm} foi recusada automaticamente por não ter sido validada em tempo útil.";
-                    Enviar(new System.Collections.Generic.List<int> { req.IdUtilizador }, AssuntoExpirada, msgReq);
+                    Enviar(new List<int> { req.IdUtilizador }, AssuntoExpirada, msgReq);
 
                     var msgApr = $"A requisição de {req.RecursosTexto} para o período {req.Inicio:dd/MM/yyyy HH:mm} - {req.Fim:dd/MM/yyyy HH:mm} foi recusada automaticamente por expiração do prazo de validação.";
                     Enviar(GetDestinatariosAprovadores(idRequisicao), AssuntoExpirada, msgApr);
@@ -156,7 +156,7 @@ namespace galnevex.Services.GestaoRecursos.Services
         /// A null or empty id list returns before any service is created. Otherwise a new
         /// MensagensService is built for each call.
         /// </summary>
-        private static void Enviar(System.Collections.Generic.List<int> ids, string assunto, string mensagem)
+        private static void Enviar(List<int> ids, string assunto, string mensagem)
         {
             if (ids == null || !ids.Any()) return;
             var service = new MensagensService();
@@ -164,7 +164,7 @@ namespace galnevex.Services.GestaoRecursos.Services
                 ids,
                 assunto,
                 mensagem,
-                new System.Collections.Generic.Dictionary<string, string>(),
+                new Dictionary<string, string>(),
                 "",
                 null);
         }
@@ -174,7 +174,7 @@ namespace galnevex.Services.GestaoRecursos.Services
         /// vê o pai (categoria) e os aprovadores ativos dessa categoria. Se uma categoria tiver aprovadores,
         /// usa esses; caso contrário, faz fallback para todos os Supervisores.
         /// </summary>
-        private static System.Collections.Generic.List<int> GetDestinatariosAprovadores(int idRequisicao)
+        private static List<int> GetDestinatariosAprovadores(int idRequisicao)
         {
             using (var db = DBFactory.OpenDbConnection())
             {
@@ -182,7 +182,7 @@ namespace galnevex.Services.GestaoRecursos.Services
                 // only those flagged as needing authorisation.
                 var idsRecursos = db.Select<RequisicaoRecurso>(x => x.IdRequisicao == idRequisicao).Select(x => x.IdRecurso).ToList();
                 var recursos = db.Select<Recurso>(x => Sql.In(x.Id, idsRecursos) && x.RequerAutorizacao == true);
-                var destinatarios = new System.Collections.Generic.List<int>();
+                var destinatarios = new List<int>();
 
                 foreach (var r in recursos)
                 {
@@ -215,11 +215,11 @@ namespace galnevex.Services.GestaoRecursos.Services
         /// This overload uses the same logic on a connection the caller supplies, and does not
         /// dispose it.
         /// </summary>
-        private static System.Collections.Generic.List<int> GetDestinatariosAprovadores(int idRequisicao, System.Data.IDbConnection db)
+        private static List<int> GetDestinatariosAprovadores(int idRequisicao, System.Data.IDbConnection db)
         {
             var idsRecursos = db.Select<RequisicaoRecurso>(x => x.IdRequisicao == idRequisicao).Select(x => x.IdRecurso).ToList();
             var recursos = db.Select<Recurso>(x => Sql.In(x.Id, idsRecursos) && x.RequerAutorizacao == true);
-            var destinatarios = new System.Collections.Generic.List<int>();
+            var destinatarios = new List<int>();
 
             foreach (var r in recursos)
             {
